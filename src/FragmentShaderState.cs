@@ -39,14 +39,11 @@ namespace ShaderViewer
             {
                 locationsProgramId = program.Id;
                 foreach (var uniform in uniforms)
-                    uniform.Id = null;
+                    uniform.Id = program.CheckUniformLocation(uniform.Name);
             }
 
             foreach (var uniform in uniforms)
             {
-                if (uniform.Id == null)
-                    uniform.Id = program.CheckUniformLocation(uniform.Name);
-
                 var value = uniform.GetValue();
                 if (value is float)
                     GL.Uniform1(uniform.Id.Value, (float)value);
