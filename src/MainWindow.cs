@@ -769,13 +769,12 @@ namespace ShaderViewer
         {
             // Reloads programs whose file name matches an edited file. Programs are matched by
             // Name, which holds the bare file name as reported by the watcher.
-            foreach (var editedFilename in editedShaders)
+            while (editedShaders.TryTake(out var editedFilename))
             {
                 foreach (var p in programs.Where(p => p.Name == editedFilename))
                 {
                     p.Reload();
                 }
-                editedShaders = new ConcurrentBag<string>();
             }
 
             // Draws into the low-resolution target first, then blits it to the window.

@@ -101,6 +101,8 @@ namespace ShaderViewer
             GL.AttachShader(programId, shader);
 
             Console.WriteLine(GL.GetShaderInfoLog(shader));
+            // Attached, it lives on until its program is deleted.
+            GL.DeleteShader(shader);
 
             return shader;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -38,6 +39,25 @@ namespace ShaderViewer.Tests
                 var args = new KeyboardKeyEventArgs();
                 typeof(KeyboardKeyEventArgs).GetProperty("Key").SetValue(args, key);
                 OnKeyDown(args);
+            }
+        }
+
+        /// <summary>
+        /// Console output that runs an action at the first line written to it.
+        /// </summary>
+        class OnFirstLine : StringWriter
+        {
+            private Action action;
+
+            public OnFirstLine(Action action)
+            {
+                this.action = action;
+            }
+
+            public override void WriteLine(string value)
+            {
+                action?.Invoke();
+                action = null;
             }
         }
 
@@ -189,10 +209,24 @@ namespace ShaderViewer.Tests
             var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shaders", "buildcube.frag");
             var source = File.ReadAllText(path);
             time.SetTime(TimeSpan.FromSeconds(3));
+            window.Frame();
+            var before = CurrentProgram.Id;
+            var shaders = new int[2];
+            GL.GetAttachedShaders(before, 2, out int count, shaders);
+
+            // A save that comes while another program reloads (which logs) is reloaded too.
+            var console = Console.Out;
+            Console.SetOut(new OnFirstLine(() => window.Field<ConcurrentBag<string>>("editedShaders").Add("buildcube.frag")));
+            window.Field<ConcurrentBag<string>>("editedShaders").Add("explocube.frag");
+            window.Frame();
+            window.Frame();
+            Console.SetOut(console);
+            Assert.NotEqual(before, CurrentProgram.Id);
+            Assert.False(shaders.Any(s => GL.IsShader(s)), "the old program's shaders are deleted with it");
             try
             {
                 File.WriteAllText(path, source.Replace("vec3(0.9,0.45,0.1)", "vec3(0.0,0.0,1.0)"));
-                var before = CurrentProgram.Id;
+                before = CurrentProgram.Id;
                 for (var clock = Stopwatch.StartNew(); CurrentProgram.Id == before && clock.ElapsedMilliseconds < 5000; )
                     window.Frame();
                 window.Frame();
