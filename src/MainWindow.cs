@@ -28,12 +28,12 @@ namespace ShaderViewer
         /// A quarter pattern, about 1.3308 s. Span times are mostly whole multiples of it, e.g.
         /// fourthDuration * 16 = 21.29 s, four patterns.
         /// </summary>
-        private const double fourthDuration = 5.323173125 / 4;
+        private const double fourthDuration = patternDuration / 4;
         /// <summary>
         /// One beat, a sixteenth of a pattern, about 0.3327 s. The credit captions use it directly,
         /// e.g. 288 beats = 72 quarters, about 95.8 s.
         /// </summary>
-        private const double beatDuration = 5.323173125 / 16;
+        private const double beatDuration = patternDuration / 16;
 
         // Buffers
         private int framebufferName;
