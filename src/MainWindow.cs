@@ -8,7 +8,6 @@ using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Input;
 using QuickFont;
-using Math = System.Math;
 
 namespace ShaderViewer
 {
@@ -707,9 +706,7 @@ namespace ShaderViewer
         /// </summary>
         void SyncAudio()
         {
-            var duration = TimeModDuration;
-
-            audio.CurrentTime = duration;
+            audio.CurrentTime = TimeModDuration;
         }
 
         protected override void OnLoad(EventArgs e)
