@@ -25,19 +25,19 @@ namespace ShaderViewer
 
         public static ShaderProgram Create(string vertexShaderPath, string fragmentShaderPath)
         {
-            var programInfo = new ShaderProgram()
+            var program = new ShaderProgram()
             {
                 vertexShaderPath = vertexShaderPath,
                 fragmentShaderPath = fragmentShaderPath
             };
 
-            LoadShader(vertexShaderPath, ShaderType.VertexShader, programInfo.id);
-            LoadShaderWithHg(fragmentShaderPath, ShaderType.FragmentShader, programInfo.id);
-            GL.LinkProgram(programInfo.id);
+            LoadShader(vertexShaderPath, ShaderType.VertexShader, program.id);
+            LoadShaderWithHg(fragmentShaderPath, ShaderType.FragmentShader, program.id);
+            GL.LinkProgram(program.id);
             // Link and compile failures only print the info log; nothing throws.
-            Console.WriteLine(GL.GetProgramInfoLog(programInfo.id));
+            Console.WriteLine(GL.GetProgramInfoLog(program.id));
 
-            return programInfo;
+            return program;
         }
 
         public void Reload()
